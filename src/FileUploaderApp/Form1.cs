@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Configuration;
 using System.Drawing;
 using System.IO;
 using System.Net.Http;
@@ -58,7 +59,7 @@ namespace FileUploaderApp
             }
             _cancellationTokenSource = new CancellationTokenSource();
         }
-        private string GetLocalAppDataPath()
+        internal static string GetLocalAppDataPath()
         {
             string localAppData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FileUploaderApp");
             if (!Directory.Exists(localAppData))
@@ -323,7 +324,7 @@ namespace FileUploaderApp
                     string responseContent = string.Empty;
                     using (var allocationClient = new HttpClient(allocationHandler))
                     {
-                        var allocationResponse = await allocationClient.GetAsync("https://dro.pm/api/v1/allocate");
+                        var allocationResponse = await allocationClient.GetAsync(ConfigurationManager.AppSettings["DroPmUrl"] + "/api/v1/allocate");
                         if (!allocationResponse.IsSuccessStatusCode)
                         {
                             MessageBox.Show("Allocation failed for dro.pm.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -364,7 +365,7 @@ namespace FileUploaderApp
                         uploadClient.Timeout = TimeSpan.FromMinutes(30);
                         _uploadStartTime = DateTime.Now;
 
-                        string uploadUrl = $"https://dro.pm/fileman.php?secret={secret}&expireAfterDownload=false";
+                        string uploadUrl = $"{ConfigurationManager.AppSettings["DroPmUrl"]}/fileman.php?secret={secret}&expireAfterDownload=false";
 
                         uploadClient.DefaultRequestHeaders.UserAgent.Clear();
                         uploadClient.DefaultRequestHeaders.UserAgent.ParseAdd("Toro_king File Uploader App");
@@ -382,7 +383,7 @@ namespace FileUploaderApp
                                     var result = await response.Content.ReadAsStringAsync();
                                     if (result.Trim() == "1")
                                     {
-                                        string finalUrl = $"https://dro.pm/{droSuffix}";
+                                        string finalUrl = $"{ConfigurationManager.AppSettings["DroPmUrl"]}/{droSuffix}";
                                         this.Invoke(new Action(() =>
                                         {
                                             try
@@ -412,7 +413,7 @@ namespace FileUploaderApp
                 }
                 else if (serviceOption.Equals("temp.sh", StringComparison.OrdinalIgnoreCase))
                 {
-                    string uploadUrl = "https://temp.sh/upload";
+                    string uploadUrl = ConfigurationManager.AppSettings["TempShUrl"] + "/upload";
 
                     using (var content = new MultipartFormDataContent())
                     {
@@ -458,7 +459,7 @@ namespace FileUploaderApp
                 }
                 else if (serviceOption.Equals("catbox.moe", StringComparison.OrdinalIgnoreCase))
                 {
-                    string uploadUrl = "https://catbox.moe/user/api.php";
+                    string uploadUrl = ConfigurationManager.AppSettings["CatboxUrl"] + "/user/api.php";
 
                     using (var content = new MultipartFormDataContent())
                     {
@@ -513,7 +514,7 @@ namespace FileUploaderApp
                 else
                 {
                     // Default to custom server
-                    string uploadUrl = "http://203.0.113.10/upload";
+                    string uploadUrl = ConfigurationManager.AppSettings["OwnServerUrl"] + "/upload";
                     string fieldName = "file";
 
                     using (var content = new MultipartFormDataContent())
@@ -579,7 +580,7 @@ namespace FileUploaderApp
                 using (HttpClient client = new HttpClient(handler))
                 {
                     client.Timeout = TimeSpan.FromSeconds(10);
-                    var response = await client.GetAsync("http://203.0.113.10/login/test");
+                    var response = await client.GetAsync(ConfigurationManager.AppSettings["OwnServerUrl"] + "/login/test");
                     if (response.IsSuccessStatusCode)
                     {
                         var content = await response.Content.ReadAsStringAsync();
@@ -650,7 +651,7 @@ namespace FileUploaderApp
             SaveUploads(uploads);
         }
 
-        private List<UploadInfo> LoadPreviousUploads()
+        internal static List<UploadInfo> LoadPreviousUploads()
         {
             string localAppData = GetLocalAppDataPath();
             string uploadsFilePath = Path.Combine(localAppData, "previousuploads.json");
