@@ -327,8 +327,9 @@ namespace FileUploaderApp.Tests
         }
 
         [Fact]
-        public void WrongPasswordIsRefusedAndNothingIsSaved()
+        public void EmptyFieldOrWrongPasswordIsRefusedAndNothingIsSaved()
         {
+            OnUiThread(() => LogIn("", form => Find<Label>(form, "labelStatus").Text.StartsWith("Enter a user name")));
             OnUiThread(() => LogIn("wrong", form => Find<Label>(form, "labelStatus").Text.StartsWith("Login refused")));
             Assert.False(LoginForm.IsLoggedIn);
             Assert.False(File.Exists(Path.Combine(AppData, "auth.json")));
