@@ -16,11 +16,11 @@ public class ProgressMessageHandler : DelegatingHandler
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
-        if (HttpSendProgress != null)
+        if (HttpSendProgress != null && request.Content != null)
         {
-            // Only wraps when someone is subscribed, so requests with no listeners send their
-            // content unchanged. The handler list is captured at this moment; subscribers added
-            // later are not called for this request.
+            // Only wraps a body when someone is subscribed, so requests with no listeners or no
+            // body are sent unchanged. The handler list is captured at this moment; subscribers
+            // added later are not called for this request.
             request.Content = new ProgressContent(request.Content, HttpSendProgress);
         }
 
@@ -60,8 +60,8 @@ public class ProgressContent : HttpContent
 
         using (var originalStream = await _originalContent.ReadAsStreamAsync())
         {
-            // Length must be supported by the stream, or this throws before any byte is sent.
-            long size = originalStream.Length;
+            // A stream that can't seek can't tell its length: the total is then left unknown.
+            long? size = originalStream.CanSeek ? originalStream.Length : (long?)null;
 
             while (true)
             {

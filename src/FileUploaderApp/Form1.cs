@@ -53,6 +53,11 @@ namespace FileUploaderApp
         }
         private void ResetCancellationTokenSource()
         {
+            // Uploads that run at the same time share one source, so Cancel stops them all; only a cancelled one is replaced.
+            if (_cancellationTokenSource != null && !_cancellationTokenSource.IsCancellationRequested)
+            {
+                return;
+            }
             if (_cancellationTokenSource != null)
             {
                 _cancellationTokenSource.Dispose();
@@ -179,7 +184,7 @@ namespace FileUploaderApp
         {
             var exception = e.GetException();
             FileSystemWatcher watcher = sender as FileSystemWatcher;
-            if (watcher != null)
+            if (watcher != null && !(exception is InternalBufferOverflowException))
             {
                 watchers.Remove(watcher);
                 watcher.Dispose();
@@ -192,8 +197,15 @@ namespace FileUploaderApp
         }
         private async void OnNewFile(object sender, FileSystemEventArgs e)
         {
-            await Task.Delay(3000);
-            await UploadFile(e.FullPath);
+            try
+            {
+                await Task.Delay(3000);
+                await UploadFile(e.FullPath);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("An error occurred while uploading " + e.Name + ": " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         private async void Form1_Load(object sender, EventArgs e)
@@ -328,6 +340,7 @@ namespace FileUploaderApp
                         if (!allocationResponse.IsSuccessStatusCode)
                         {
                             MessageBox.Show("Allocation failed for dro.pm.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            this.Invoke(new Action(() => button1.Enabled = false));
                             return;
                         }
                         responseContent = await allocationResponse.Content.ReadAsStringAsync();
@@ -341,12 +354,14 @@ namespace FileUploaderApp
                     catch (Exception ex)
                     {
                         MessageBox.Show("Failed to parse allocation response from dro.pm.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        this.Invoke(new Action(() => button1.Enabled = false));
                         return;
                     }
 
                     if (jsonArray.Count < 2 || string.IsNullOrEmpty(jsonArray[0]?.ToString()) || string.IsNullOrEmpty(jsonArray[1]?.ToString()))
                     {
                         MessageBox.Show("Allocation response from dro.pm is invalid.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        this.Invoke(new Action(() => button1.Enabled = false));
                         return;
                     }
 

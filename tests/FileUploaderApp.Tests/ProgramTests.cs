@@ -9,7 +9,9 @@ using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Security.Cryptography;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Xunit;
@@ -241,17 +243,48 @@ namespace FileUploaderApp.Tests
         [Fact]
         public void ProgressIsReportedAsTheBodyIsSent()
         {
-            var percentages = new List<long>();
+            var sent = new List<HttpProgressEventArgs>();
             var handler = new ProgressMessageHandler(new HttpClientHandler());
-            handler.HttpSendProgress += (sender, e) => percentages.Add(e.BytesTransferred * 100 / e.TotalBytes.Value);
+            handler.HttpSendProgress += (sender, e) => sent.Add(e);
             using (var client = new HttpClient(handler))
             using (var content = new MultipartFormDataContent { { new ByteArrayContent(new byte[10000]), "file", "progress.bin" } })
             {
                 Assert.True(client.PostAsync(StubServer.Url + "/tempsh/upload", content).Result.IsSuccessStatusCode);
+                List<long> percentages = sent.Select(e => e.BytesTransferred * 100 / e.TotalBytes.Value).ToList();
+                Assert.True(percentages.Count > 2);
+                Assert.Equal(percentages.OrderBy(p => p), percentages);
+                Assert.Equal(100, percentages.Last());
+
+                // A body read from a stream that can't tell its length is sent with no total, and a request with no body goes through.
+                sent.Clear();
+                client.PostAsync(StubServer.Url + "/tempsh/upload", new StreamContent(new CryptoStream(new MemoryStream(new byte[7500]), new ToBase64Transform(), CryptoStreamMode.Read))).Wait();
+                Assert.Equal(10000, sent.Last().BytesTransferred);
+                Assert.All(sent, e => Assert.Null(e.TotalBytes));
+                Assert.True(client.GetAsync(StubServer.Url + "/own/login/test").Result.IsSuccessStatusCode);
             }
-            Assert.True(percentages.Count > 2);
-            Assert.Equal(percentages.OrderBy(p => p), percentages);
-            Assert.Equal(100, percentages.Last());
+        }
+
+        private static string XDoTool(string arguments)
+        {
+            Process process = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true });
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output;
+        }
+
+        [Fact]
+        public void CancelStopsEveryUploadThatIsRunning()
+        {
+            string first = MakeFile("first.bin", 100L * 1024 * 1024), second = MakeFile("second.bin", 100L * 1024 * 1024);
+            StartApp(first);
+            WaitForRunningInstance();
+            Assert.True(StartApp(second).WaitForExit(10000), "the second start did not exit");
+            // Once the handed-over upload has begun beside the first, Cancel (at its place in the window) is clicked.
+            Thread.Sleep(1000);
+            string window = XDoTool("search --name \"^Upload Progress$\"").Split('\n')[0];
+            XDoTool($"mousemove --window {window} 280 59 click 1");
+            Assert.True(Poll(() => XDoTool("search --name \"^Canceled$\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length == 2));
+            Assert.Empty(Uploads);
         }
 
         [Fact]
@@ -262,18 +295,34 @@ namespace FileUploaderApp.Tests
             WriteSettings(new Settings { FoldersToWatch = { folder }, IncludeSubfolders = true });
             StartApp();
             WaitForRunningInstance();
+            string gone = Path.Combine(subfolder, "gone.txt");
+            File.WriteAllText(gone, "deleted before its upload");
+            File.Delete(gone);
             string file = Path.Combine(subfolder, "new.txt");
             File.WriteAllText(file, "watched");
             WaitForUpload(file);
         }
 
         [Fact]
-        public void WatchedFoldersThatNoLongerExistAreDroppedAtStart()
+        public void OnlyWatchedFoldersThatNoLongerExistAreDropped()
         {
             string kept = NewFolder();
             WriteSettings(new Settings { FoldersToWatch = { kept, Path.Combine(kept, "gone") } });
             StartApp();
             Assert.True(Poll(() => ReadJson<Settings>("settings.json")?.FoldersToWatch.SequenceEqual(new[] { kept }) == true));
+
+            // A watcher whose buffer overflowed lost some events, but its folder is still there to watch.
+            OnUiThread(() =>
+            {
+                using (var form = new Form1())
+                {
+                    var watcher = ((List<FileSystemWatcher>)typeof(Form1).GetField("watchers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Single();
+                    MethodInfo raiseError = typeof(FileSystemWatcher).GetMethod("OnError", BindingFlags.NonPublic | BindingFlags.Instance);
+                    var overflow = new ErrorEventArgs(new InternalBufferOverflowException());
+                    Assert.True(Task.Run(() => raiseError.Invoke(watcher, new object[] { overflow })).Wait(5000), "a message was shown");
+                }
+            });
+            Assert.Equal(new[] { kept }, ReadJson<Settings>("settings.json").FoldersToWatch);
         }
 
         [Fact]
