@@ -19,6 +19,7 @@ namespace FileUploaderApp
         private DateTime _uploadStartTime;
         private bool isExiting = false;
         private CancellationTokenSource _cancellationTokenSource;
+        private readonly object _uploadsLock = new object();
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.ProgressBar progressBar1;
         private System.Windows.Forms.Label labelSpeed;
@@ -660,10 +661,14 @@ namespace FileUploaderApp
                 Url = url
             };
 
-            List<UploadInfo> uploads = LoadPreviousUploads();
-            uploads.Add(uploadInfo);
+            // Uploads that end together each read, add to and write the list: one at a time, so none is lost.
+            lock (_uploadsLock)
+            {
+                List<UploadInfo> uploads = LoadPreviousUploads();
+                uploads.Add(uploadInfo);
 
-            SaveUploads(uploads);
+                SaveUploads(uploads);
+            }
         }
 
         internal static List<UploadInfo> LoadPreviousUploads()

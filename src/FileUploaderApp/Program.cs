@@ -40,11 +40,14 @@ namespace FileUploaderApp
 
         private static void Listen(Form1 form)
         {
+            // The next server is made before one is closed: a start that connects meanwhile waits for it, and isn't lost.
+            var next = new NamedPipeServerStream(PipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances);
             while (true)
             {
-                using (var server = new NamedPipeServerStream(PipeName, PipeDirection.In))
+                using (var server = next)
                 {
                     server.WaitForConnection();
+                    next = new NamedPipeServerStream(PipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances);
                     string line = new StreamReader(server).ReadLine();
                     if (!string.IsNullOrEmpty(line))
                     {

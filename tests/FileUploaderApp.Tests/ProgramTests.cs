@@ -234,10 +234,12 @@ namespace FileUploaderApp.Tests
         {
             StartApp();
             WaitForRunningInstance();
-            string file = MakeFile("handed.txt");
-            Process second = StartApp(file);
-            Assert.True(second.WaitForExit(10000), "the second start did not exit");
-            WaitForUpload(file);
+            string[] files = { MakeFile("handed.txt"), MakeFile("handed at once.txt") };
+            foreach (Process second in files.Select(file => StartApp(file)).ToList())
+            {
+                Assert.True(second.WaitForExit(10000), "the second start did not exit");
+            }
+            Array.ForEach(files, file => WaitForUpload(file));
         }
 
         [Fact]
