@@ -31,7 +31,7 @@ namespace FileUploaderApp
         private System.Windows.Forms.ToolStripMenuItem previousUploadsToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem checkForUpdatesToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem showMenuItem;
-        private System.Windows.Forms.Button button1;
+        private System.Windows.Forms.Button cancelButton;
         private System.Windows.Forms.ToolStripMenuItem loginToolStripMenuItem;
 
         public Form1()
@@ -322,7 +322,7 @@ namespace FileUploaderApp
 
             this.Invoke(new Action(() =>
             {
-                button1.Enabled = true;
+                cancelButton.Enabled = true;
             }));
             // Use HttpClient with ProgressMessageHandler
             using (HttpClient client = new HttpClient(handler))
@@ -341,7 +341,7 @@ namespace FileUploaderApp
                         if (!allocationResponse.IsSuccessStatusCode)
                         {
                             MessageBox.Show("Allocation failed for dro.pm.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                            this.Invoke(new Action(() => button1.Enabled = false));
+                            this.Invoke(new Action(() => cancelButton.Enabled = false));
                             return;
                         }
                         responseContent = await allocationResponse.Content.ReadAsStringAsync();
@@ -355,14 +355,14 @@ namespace FileUploaderApp
                     catch (Exception ex)
                     {
                         MessageBox.Show("Failed to parse allocation response from dro.pm.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        this.Invoke(new Action(() => button1.Enabled = false));
+                        this.Invoke(new Action(() => cancelButton.Enabled = false));
                         return;
                     }
 
                     if (jsonArray.Count < 2 || string.IsNullOrEmpty(jsonArray[0]?.ToString()) || string.IsNullOrEmpty(jsonArray[1]?.ToString()))
                     {
                         MessageBox.Show("Allocation response from dro.pm is invalid.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        this.Invoke(new Action(() => button1.Enabled = false));
+                        this.Invoke(new Action(() => cancelButton.Enabled = false));
                         return;
                     }
 
@@ -579,7 +579,7 @@ namespace FileUploaderApp
             }
             this.Invoke(new Action(() =>
             {
-                button1.Enabled = false;
+                cancelButton.Enabled = false;
             }));
         }
         private async void UpdateLoginMenuItemAsync()
@@ -611,7 +611,7 @@ namespace FileUploaderApp
 
             }
         }
-        private void loginToolStripMenuItem_Click_1(object sender, EventArgs e)
+        private void loginToolStripMenuItem_Click(object sender, EventArgs e)
         {
             if (string.Equals(loginToolStripMenuItem.Text, "Log In", StringComparison.OrdinalIgnoreCase))
             {
@@ -793,7 +793,7 @@ namespace FileUploaderApp
             this.checkForUpdatesToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.loginToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.exitToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.button1 = new System.Windows.Forms.Button();
+            this.cancelButton = new System.Windows.Forms.Button();
             this.contextMenuStrip1.SuspendLayout();
             this.SuspendLayout();
             // 
@@ -874,7 +874,7 @@ namespace FileUploaderApp
             this.loginToolStripMenuItem.Name = "loginToolStripMenuItem";
             this.loginToolStripMenuItem.Size = new System.Drawing.Size(165, 22);
             this.loginToolStripMenuItem.Text = "Log in";
-            this.loginToolStripMenuItem.Click += new System.EventHandler(this.loginToolStripMenuItem_Click_1);
+            this.loginToolStripMenuItem.Click += new System.EventHandler(this.loginToolStripMenuItem_Click);
             // 
             // exitToolStripMenuItem
             // 
@@ -883,24 +883,24 @@ namespace FileUploaderApp
             this.exitToolStripMenuItem.Text = "Exit";
             this.exitToolStripMenuItem.Click += new System.EventHandler(this.exitMenuItem_Click);
             // 
-            // button1
+            // cancelButton
             // 
-            this.button1.DialogResult = System.Windows.Forms.DialogResult.Cancel;
-            this.button1.Enabled = false;
-            this.button1.Location = new System.Drawing.Point(203, 44);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(75, 23);
-            this.button1.TabIndex = 3;
-            this.button1.Text = "Cancel";
-            this.button1.UseVisualStyleBackColor = true;
-            this.button1.Click += new System.EventHandler(this.cancelButton_Click);
+            this.cancelButton.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+            this.cancelButton.Enabled = false;
+            this.cancelButton.Location = new System.Drawing.Point(203, 44);
+            this.cancelButton.Name = "cancelButton";
+            this.cancelButton.Size = new System.Drawing.Size(75, 23);
+            this.cancelButton.TabIndex = 3;
+            this.cancelButton.Text = "Cancel";
+            this.cancelButton.UseVisualStyleBackColor = true;
+            this.cancelButton.Click += new System.EventHandler(this.cancelButton_Click);
             // 
             // Form1
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(290, 71);
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this.cancelButton);
             this.Controls.Add(this.labelPercentage);
             this.Controls.Add(this.labelSpeed);
             this.Controls.Add(this.progressBar1);
