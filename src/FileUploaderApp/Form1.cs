@@ -37,7 +37,6 @@ namespace FileUploaderApp
         public Form1()
         { 
             InitializeComponent();
-            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
 
             // Load persistent authentication
             LoginForm.LoadAuth();
@@ -352,7 +351,7 @@ namespace FileUploaderApp
                     {
                         jsonArray = JArray.Parse(responseContent);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         MessageBox.Show("Failed to parse allocation response from dro.pm.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         this.Invoke(new Action(() => cancelButton.Enabled = false));
@@ -370,12 +369,6 @@ namespace FileUploaderApp
                     string droSuffix = jsonArray[1].ToString();
 
                     // Step 2: Upload the file using the given secret
-                    var uploadHandler = new HttpClientHandler();
-                    if (LoginForm.IsLoggedIn) 
-                    {
-                        uploadHandler.CookieContainer = LoginForm.CookieContainer;
-                        uploadHandler.UseCookies = true;
-                    }
                     using (var uploadClient = new HttpClient(handler))
                     {
                         uploadClient.Timeout = TimeSpan.FromMinutes(30);
@@ -600,7 +593,7 @@ namespace FileUploaderApp
                     if (response.IsSuccessStatusCode)
                     {
                         var content = await response.Content.ReadAsStringAsync();
-                        var json = JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(content);
+                        var json = JsonConvert.DeserializeObject<JObject>(content);
                         bool loggedIn = json["loggedIn"] != null && (bool)json["loggedIn"];
                         loginToolStripMenuItem.Text = loggedIn ? "Log Out" : "Log In";
                     }
